@@ -4,6 +4,7 @@ using System.Linq;
 using System.Text;
 using System.Threading;
 using Microsoft.Extensions.Logging;
+using PELDEBEX.Library.CommonLibrary;
 using PELDEBEX.ServerCluster.Common;
 using PELDEBEX.ServerCluster.Module;
 using PELDEBEX.Utils.Common;
