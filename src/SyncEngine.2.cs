@@ -628,12 +628,10 @@ namespace PELDEBEX.ServerCluster.Sync
             log.DebugFormat("Read {0}", GetHeaderSrcListLog(headerSrcList));
             log.DebugFormat("Read {0}", GetHeaderDestListLog(headerDestList));
 
-            // The format arguments put the source name first and the count second, which gives
-            // text like "Found Ares 5 security clearances in ...". The message is only raised when
-            // either list has items.
+            // The message is only raised when either list has items.
             if (headerSrcList.Count > 0 || headerDestList.Count > 0)
                 OnSyncProgress(10, 0, String.Format("Found {0} {1} in {2} and {3} {4} in {5}",
-                                                    GetSrcName(), headerSrcList.Count, GetEntityNamePlural(), GetDestName(), headerDestList.Count, GetEntityNamePlural()));
+                                                    headerSrcList.Count, GetEntityNamePlural(), GetSrcName(), headerDestList.Count, GetEntityNamePlural(), GetDestName()));
             
             SyncTable<THeaderSrc, THeaderDest, THeaderPair, TIdSrc, TIdDest> syncTable = 
                 new SyncTable<THeaderSrc, THeaderDest, THeaderPair, TIdSrc, TIdDest>

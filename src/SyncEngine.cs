@@ -597,7 +597,7 @@ namespace PELDEBEX.ServerCluster.Sync
                         break;
                     }
 
-                    if (LastPause.Subtract(DateTime.UtcNow).TotalMilliseconds >= GetPauseAfterMilliseconds())
+                    if (DateTime.UtcNow.Subtract(LastPause).TotalMilliseconds >= GetPauseAfterMilliseconds())
                     {
                         Thread.Sleep(GetPauseMilliseconds());
                         // LastPause is reset after each sleep, so the next interval is measured
@@ -631,7 +631,7 @@ namespace PELDEBEX.ServerCluster.Sync
                         break;
                     }
 
-                    if (LastPause.Subtract(DateTime.UtcNow).TotalMilliseconds >= GetPauseAfterMilliseconds())
+                    if (DateTime.UtcNow.Subtract(LastPause).TotalMilliseconds >= GetPauseAfterMilliseconds())
                     {
                         Thread.Sleep(GetPauseMilliseconds());
                         LastPause = DateTime.UtcNow;
@@ -669,7 +669,7 @@ namespace PELDEBEX.ServerCluster.Sync
                         break;
                     }
 
-                    if (LastPause.Subtract(DateTime.UtcNow).TotalMilliseconds >= GetPauseAfterMilliseconds())
+                    if (DateTime.UtcNow.Subtract(LastPause).TotalMilliseconds >= GetPauseAfterMilliseconds())
                     {
                         Thread.Sleep(GetPauseMilliseconds());
                         LastPause = DateTime.UtcNow;
@@ -700,7 +700,7 @@ namespace PELDEBEX.ServerCluster.Sync
                         return;
                     }
 
-                    if (LastPause.Subtract(DateTime.UtcNow).TotalMilliseconds >= GetPauseAfterMilliseconds())
+                    if (DateTime.UtcNow.Subtract(LastPause).TotalMilliseconds >= GetPauseAfterMilliseconds())
                     {
                         Thread.Sleep(GetPauseMilliseconds());
                         LastPause = DateTime.UtcNow;
@@ -739,7 +739,7 @@ namespace PELDEBEX.ServerCluster.Sync
                         break;
                     }
 
-                    if (LastPause.Subtract(DateTime.UtcNow).TotalMilliseconds >= GetPauseAfterMilliseconds())
+                    if (DateTime.UtcNow.Subtract(LastPause).TotalMilliseconds >= GetPauseAfterMilliseconds())
                     {
                         Thread.Sleep(GetPauseMilliseconds());
                         LastPause = DateTime.UtcNow;
@@ -767,7 +767,7 @@ namespace PELDEBEX.ServerCluster.Sync
                         break;
                     }
 
-                    if (LastPause.Subtract(DateTime.UtcNow).TotalMilliseconds >= GetPauseAfterMilliseconds())
+                    if (DateTime.UtcNow.Subtract(LastPause).TotalMilliseconds >= GetPauseAfterMilliseconds())
                     {
                         Thread.Sleep(GetPauseMilliseconds());
                         LastPause = DateTime.UtcNow;
@@ -782,11 +782,11 @@ namespace PELDEBEX.ServerCluster.Sync
                     }
                 }
 
-                // This loop checks IsSrcUpdated, not IsDestUpdated, when it re-adds a Dest header
-                // from MatchedDeleteList to the additions for Src.
+                // The mirror of the loop in FindChangeListFromSrcToDest: a live Dest header from
+                // MatchedDeleteList that changed since the last sync is re-added to Src.
                 foreach (THeaderPair pair in data.MatchedDeleteList)
                 {
-                    if (pair.HeaderDest?.IsDeleted == false && pair.IsSrcUpdated())
+                    if (pair.HeaderDest?.IsDeleted == false && pair.IsDestUpdated())
                     {
                         addToSrcList.Add(pair.HeaderDest);
                     }
@@ -802,7 +802,7 @@ namespace PELDEBEX.ServerCluster.Sync
                         break;
                     }
 
-                    if (LastPause.Subtract(DateTime.UtcNow).TotalMilliseconds >= GetPauseAfterMilliseconds())
+                    if (DateTime.UtcNow.Subtract(LastPause).TotalMilliseconds >= GetPauseAfterMilliseconds())
                     {
                         Thread.Sleep(GetPauseMilliseconds());
                         LastPause = DateTime.UtcNow;
@@ -826,7 +826,7 @@ namespace PELDEBEX.ServerCluster.Sync
                         return;
                     }
 
-                    if (LastPause.Subtract(DateTime.UtcNow).TotalMilliseconds >= GetPauseAfterMilliseconds())
+                    if (DateTime.UtcNow.Subtract(LastPause).TotalMilliseconds >= GetPauseAfterMilliseconds())
                     {
                         Thread.Sleep(GetPauseMilliseconds());
                         LastPause = DateTime.UtcNow;
@@ -949,7 +949,7 @@ namespace PELDEBEX.ServerCluster.Sync
                     return;
                 }
 
-                if (LastPause.Subtract(DateTime.UtcNow).TotalMilliseconds >= GetPauseAfterMilliseconds())
+                if (DateTime.UtcNow.Subtract(LastPause).TotalMilliseconds >= GetPauseAfterMilliseconds())
                 {
                     Thread.Sleep(GetPauseMilliseconds());
                     LastPause = DateTime.UtcNow;
@@ -990,7 +990,7 @@ namespace PELDEBEX.ServerCluster.Sync
                     return;
                 }
 
-                if (LastPause.Subtract(DateTime.UtcNow).TotalMilliseconds >= GetPauseAfterMilliseconds())
+                if (DateTime.UtcNow.Subtract(LastPause).TotalMilliseconds >= GetPauseAfterMilliseconds())
                 {
                     Thread.Sleep(GetPauseMilliseconds());
                     LastPause = DateTime.UtcNow;
@@ -1031,7 +1031,7 @@ namespace PELDEBEX.ServerCluster.Sync
                     return;
                 }
 
-                if (LastPause.Subtract(DateTime.UtcNow).TotalMilliseconds >= GetPauseAfterMilliseconds())
+                if (DateTime.UtcNow.Subtract(LastPause).TotalMilliseconds >= GetPauseAfterMilliseconds())
                 {
                     Thread.Sleep(GetPauseMilliseconds());
                     LastPause = DateTime.UtcNow;
@@ -1204,7 +1204,7 @@ namespace PELDEBEX.ServerCluster.Sync
                     return;
                 }
 
-                if (LastPause.Subtract(DateTime.UtcNow).TotalMilliseconds >= GetPauseAfterMilliseconds())
+                if (DateTime.UtcNow.Subtract(LastPause).TotalMilliseconds >= GetPauseAfterMilliseconds())
                 {
                     Thread.Sleep(GetPauseMilliseconds());
                     LastPause = DateTime.UtcNow;
@@ -1262,7 +1262,7 @@ namespace PELDEBEX.ServerCluster.Sync
                     return;
                 }
 
-                if (LastPause.Subtract(DateTime.UtcNow).TotalMilliseconds >= GetPauseAfterMilliseconds())
+                if (DateTime.UtcNow.Subtract(LastPause).TotalMilliseconds >= GetPauseAfterMilliseconds())
                 {
                     Thread.Sleep(GetPauseMilliseconds());
                     LastPause = DateTime.UtcNow;
@@ -1317,7 +1317,7 @@ namespace PELDEBEX.ServerCluster.Sync
                     return;
                 }
 
-                if (LastPause.Subtract(DateTime.UtcNow).TotalMilliseconds >= GetPauseAfterMilliseconds())
+                if (DateTime.UtcNow.Subtract(LastPause).TotalMilliseconds >= GetPauseAfterMilliseconds())
                 {
                     Thread.Sleep(GetPauseMilliseconds());
                     LastPause = DateTime.UtcNow;
@@ -1331,8 +1331,7 @@ namespace PELDEBEX.ServerCluster.Sync
                     // exists. It is skipped with a progress message and still counted in current.
                     if (item.IsDefault())
                     {
-                        // The placeholder here is written as {1} while the other messages use {0}.
-                        _logger.LogDebug(0, "[{1}] Entity from db is default. Perhaps it is deleted. Skipping...", header.Id);
+                        _logger.LogDebug(0, "[{0}] Entity from db is default. Perhaps it is deleted. Skipping...", header.Id);
                         SyncProgress?.Invoke(this, total, current,
                                     $"{GetEntityName()} ID \"{header.Id}\" is not found. Skipped adding to {GetDestName()}...");
                         continue;
@@ -1419,7 +1418,7 @@ namespace PELDEBEX.ServerCluster.Sync
                     return;
                 }
 
-                if (LastPause.Subtract(DateTime.UtcNow).TotalMilliseconds >= GetPauseAfterMilliseconds())
+                if (DateTime.UtcNow.Subtract(LastPause).TotalMilliseconds >= GetPauseAfterMilliseconds())
                 {
                     Thread.Sleep(GetPauseMilliseconds());
                     LastPause = DateTime.UtcNow;
@@ -1473,7 +1472,7 @@ namespace PELDEBEX.ServerCluster.Sync
                     return;
                 }
 
-                if (LastPause.Subtract(DateTime.UtcNow).TotalMilliseconds >= GetPauseAfterMilliseconds())
+                if (DateTime.UtcNow.Subtract(LastPause).TotalMilliseconds >= GetPauseAfterMilliseconds())
                 {
                     Thread.Sleep(GetPauseMilliseconds());
                     LastPause = DateTime.UtcNow;
@@ -1529,7 +1528,7 @@ namespace PELDEBEX.ServerCluster.Sync
                     return;
                 }
 
-                if (LastPause.Subtract(DateTime.UtcNow).TotalMilliseconds >= GetPauseAfterMilliseconds())
+                if (DateTime.UtcNow.Subtract(LastPause).TotalMilliseconds >= GetPauseAfterMilliseconds())
                 {
                     Thread.Sleep(GetPauseMilliseconds());
                     LastPause = DateTime.UtcNow;
