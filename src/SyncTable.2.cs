@@ -208,8 +208,9 @@ namespace PELDEBEX.ServerCluster.Sync
             {
                 var uniqueKeys = syncHeader.GetUniqueKeys();
                 // Each header must appear only once in the list. Dictionary.Add throws
-                // ArgumentException if an equal header is added a second time.
-                headerToKeys.Add(syncHeader, uniqueKeys);
+                // ArgumentException if an equal header is added a second time. Null or empty keys
+                // are left out, since the matching passes look each key up.
+                headerToKeys.Add(syncHeader, uniqueKeys.Where(key => !string.IsNullOrEmpty(key)).ToList());
                 foreach (var headerKey in uniqueKeys)
                 {
                     // Null or empty keys are skipped, so such keys never pair two headers.

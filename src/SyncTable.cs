@@ -99,8 +99,9 @@ namespace PELDEBEX.ServerCluster.Sync
                 IList<TKey> srcUniqueKeys = headerSrc.GetUniqueKeys<TKey>();
                 IList<TKey> srcAdditionalHeaderKeys = headerSrc.GetAdditionalKeys<TKey>();
                 // Unique keys come before additional keys in this list, so the matching loops try
-                // every unique key before any additional key.
-                srcHeaderKeys.Add(headerSrc, srcUniqueKeys.Concat(srcAdditionalHeaderKeys).ToList());
+                // every unique key before any additional key. Default keys are left out, since
+                // the matching loops look each key up.
+                srcHeaderKeys.Add(headerSrc, srcUniqueKeys.Concat(srcAdditionalHeaderKeys).Where(key => !key.IsDefault()).ToList());
 
                 if (!isSrcHeader)
                 {
@@ -316,9 +317,9 @@ namespace PELDEBEX.ServerCluster.Sync
                             destDeletedList.Add(new THeaderPair() { HeaderSrc = headerSrc, HeaderDest = headerDestTemp });
                             HeaderDestDiffList.Remove(headerDestTemp);
 
-                            // There is no break after this block, so one source may collect one
-                            // pair per key, each with a different destination. Each destination is
-                            // still cleared from the index, so it is used only once.
+                            // The matched destination is cleared from the index, so it is used
+                            // only once, and the break below gives each source one pair, as in the
+                            // mirror overload.
                             if (destHeaderKeys.TryGetValue(headerDestTemp, out IList<TKey> headerDestKeys))
                             {
                                 foreach (TKey headerKeyTemp in headerDestKeys)
@@ -330,13 +331,13 @@ namespace PELDEBEX.ServerCluster.Sync
                                         headerDestKeysSourceTemp.Remove(headerDestTemp);
                                 }
                             }
+                            break;
                         }
                     }
                 }
             }
 
-            // Pairs are committed after enumeration, and a source that appears in several pairs is
-            // removed once without harm.
+            // Pairs are committed after enumeration.
             foreach (THeaderPair headerPair in destDeletedList)
             {
                 MatchedDeleteList.Add(headerPair);
@@ -344,7 +345,7 @@ namespace PELDEBEX.ServerCluster.Sync
             }
         }
         /// <summary>
-        /// Mirror of the delete pass for an indexed source side. Unlike its counterpart, it stops
+        /// Mirror of the delete pass for an indexed source side. Like its counterpart, it stops
         /// after the first pair for each destination.
         /// </summary>
         private void GenerateDeleteList(IDictionary<THeaderSrc, IList<TKey>> srcHeaderKeys, IDictionary<THeaderDest, IList<TKey>> destHeaderKeys, IDictionary<TKey, ISet<THeaderSrc>> srcKeys, IDictionary<TKey, ISet<THeaderSrc>> srcAdditionalKeys)

@@ -314,14 +314,18 @@ namespace PELDEBEX.ServerCluster.Sync.Tests
             h.Dest.Put("Q", "q", altKey: "x");
             h.Dest.Put("R", "r");
             h.Dest.Put("T", "t-dest");
+            h.Src.Put(null, "z");
+            h.Src.Put("U", "u", deleted: true, altKey: "V");
+            h.Dest.Put("U", "u");
+            h.Dest.Put("V", "v");
 
             var changes = h.Engine("E10").FindChangeList();
 
             Assert.Equal("p,t", Values(changes.UpdateToDestList.Select(p => p.HeaderSrc)));
             Assert.Equal("q,t-dest", Values(changes.UpdateToDestList.Select(p => p.HeaderDest)));
-            Assert.Equal("r", Values(changes.DeleteFromDestList.Select(p => p.HeaderDest)));
-            Assert.Equal("s", Values(changes.AddToDestList));
-            Assert.Empty(changes.AddToSrcList);
+            Assert.Equal("r,u", Values(changes.DeleteFromDestList.Select(p => p.HeaderDest)));
+            Assert.Equal("s,z", Values(changes.AddToDestList));
+            Assert.Equal("v", Values(changes.AddToSrcList));
         }
 
         [Fact]
@@ -335,13 +339,15 @@ namespace PELDEBEX.ServerCluster.Sync.Tests
             h.Dest.Put("R", "r");
             h.Dest.Put("", "n-dest");
             h.Dest.Put("W", "w");
+            h.Src.Put(null, "z-src");
+            h.Dest.Put(null, "z-dest");
 
             var changes = h.Engine("E9").FindChangeList();
 
             Assert.Equal("t-dest", Values(changes.UpdateToDestList.Select(p => p.HeaderDest)));
             Assert.Equal("r", Values(changes.DeleteFromDestList.Select(p => p.HeaderDest)));
-            Assert.Equal("n-src", Values(changes.AddToDestList));
-            Assert.Equal("n-dest,w", Values(changes.AddToSrcList));
+            Assert.Equal("n-src,z-src", Values(changes.AddToDestList));
+            Assert.Equal("n-dest,w,z-dest", Values(changes.AddToSrcList));
         }
 
         [Fact]
