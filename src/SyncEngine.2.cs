@@ -505,8 +505,10 @@ namespace PELDEBEX.ServerCluster.Sync
         /// </summary>
         public void Sync()
         {
-            // This resets the stop flag, so a StopSync call made before Sync starts is discarded.
-            IfStop = false;
+            // This resets the stop flag, except on the thread of StartSync, which has reset it
+            // already, so a StopSync call made before that thread starts Sync still holds.
+            if (Thread.CurrentThread != syncThread)
+                IfStop = false;
             LastPause = DateTime.UtcNow;
 
             // SyncStart and SyncDone are raised directly, not through OnSyncStart or OnSyncDone.

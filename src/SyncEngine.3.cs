@@ -365,8 +365,8 @@ namespace PELDEBEX.ServerCluster.Sync
 
         public void StartSync(bool ifStartThread = true)
         {
-            // Reset here as well as in Sync, so a stop left over from the previous run does not
-            // end the new one at once.
+            // Reset here, and in Sync when it runs on another thread, so a stop left over from the
+            // previous run does not end the new one at once.
             IfStop = false;
             // With false, only the flag is reset. The caller then runs Sync itself, and
             // WaitForDone and KillSync must not be used, since they need the thread created here.
@@ -464,7 +464,10 @@ namespace PELDEBEX.ServerCluster.Sync
         /// </summary>
         public void Sync()
         {
-            IfStop = false;
+            // StartSync has reset the flag for its own thread, so a stop asked before that thread
+            // gets here still holds.
+            if (Thread.CurrentThread != m_threadSync)
+                IfStop = false;
             LastPause = DateTime.UtcNow;
             bool ifEventHandler = (this._SyncStart != null);
             if (ifEventHandler)

@@ -395,9 +395,12 @@ namespace PELDEBEX.ServerCluster.Sync
         /// </summary>
         public void Sync()
         {
-            // Sync clears the stop flag on entry. A StopSync call made before this line runs has
-            // no effect on the run.
-            IfStop = false;
+            // Sync clears the stop flag on entry, except on the thread of StartSync, which has
+            // cleared it already, so a StopSync call made before that thread gets here still holds.
+            if (Thread.CurrentThread != _thread)
+            {
+                IfStop = false;
+            }
             LastPause = DateTime.UtcNow;
             SyncStart?.Invoke(this, $"Started synchronize {GetEntityNamePlural()}...");
 

@@ -161,6 +161,15 @@ namespace PELDEBEX.ServerCluster.Sync.Tests
             h.Src.Put("A", "a");
             h.Src.Put("B", "b");
             h.Src.Put("C", "c");
+            var e = h.Engine(kind, mode);
+            var stopped = new ManualResetEvent(false);
+            e.SyncStart += (sender, message) => stopped.WaitOne(5000);
+            e.StartSync();
+            e.StopSync();
+            stopped.Set();
+            e.WaitForDone();
+            Assert.Empty(h.Dest.Records);
+
             var inWrite = new ManualResetEvent(false);
             var release = new ManualResetEvent(false);
             h.BeforeWrite = key =>
@@ -168,8 +177,6 @@ namespace PELDEBEX.ServerCluster.Sync.Tests
                 inWrite.Set();
                 release.WaitOne();
             };
-            var e = h.Engine(kind, mode);
-
             e.StartSync();
             Assert.True(inWrite.WaitOne(5000));
             Assert.False(e.WaitForDone(TimeSpan.FromMilliseconds(100)));
