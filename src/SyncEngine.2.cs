@@ -1201,13 +1201,12 @@ namespace PELDEBEX.ServerCluster.Sync
             // The start-of-phase message always reports current as 0, even when an earlier phase
             // has already advanced it.
             if (SyncProgress != null)
-                SyncProgress(this, total, 0, string.Format("Deleting {0} {1} from {2}", deleteFromDestList.Count, GetDestName(), GetEntityNamePlural()));
+                SyncProgress(this, total, 0, string.Format("Deleting {0} {1} from {2}", deleteFromDestList.Count, GetEntityNamePlural(), GetDestName()));
 
             bool hasError = false;
             foreach (THeaderPair pair in deleteFromDestList)
             {
-                // A stop request returns false here, so the caller records an error. The add loops
-                // use break instead, so in CommitDestListAdd a stop is not reported as a failure.
+                // A stop request returns false here, so the caller records an error.
                 if (IfStop)
                     return false;
 
@@ -1266,7 +1265,7 @@ namespace PELDEBEX.ServerCluster.Sync
             log.DebugFormat("Start UpdateToDest {0} items", updateToDestList.Count);
 
             if (SyncProgress != null)
-                SyncProgress(this, total, 0, String.Format("Updating {0} {1} in {2}", updateToDestList.Count, GetDestName(), GetEntityNamePlural()));
+                SyncProgress(this, total, 0, String.Format("Updating {0} {1} in {2}", updateToDestList.Count, GetEntityNamePlural(), GetDestName()));
 
             bool hasError = false;
             foreach (THeaderPair pair in updateToDestList)
@@ -1324,16 +1323,14 @@ namespace PELDEBEX.ServerCluster.Sync
             log.DebugFormat("Start AddToDest {0} items", addToDestList.Count);
 
             if (SyncProgress != null)
-                SyncProgress(this, total, 0, String.Format("Adding {0} {1} to {2}", addToDestList.Count, GetDestName(), GetEntityNamePlural()));
+                SyncProgress(this, total, 0, String.Format("Adding {0} {1} to {2}", addToDestList.Count, GetEntityNamePlural(), GetDestName()));
 
             bool hasError = false;
             foreach (THeaderSrc item in addToDestList)
             {
-                // This is the only commit loop that breaks instead of returning false. Items that
-                // are skipped here do not set hasError.
                 if (IfStop)
                 {
-                    break;
+                    return false;
                 }
 
                 var sleepDiff = LastPause.Subtract(DateTime.UtcNow);
@@ -1419,7 +1416,7 @@ namespace PELDEBEX.ServerCluster.Sync
             log.DebugFormat("Start DeleteFromSrc {0} items", deleteFromSrcList.Count);
 
             if (SyncProgress != null)
-                SyncProgress(this, total, 0, string.Format("Deleting {0} {1} from {2}", deleteFromSrcList.Count, GetSrcName(), GetEntityNamePlural()));
+                SyncProgress(this, total, 0, string.Format("Deleting {0} {1} from {2}", deleteFromSrcList.Count, GetEntityNamePlural(), GetSrcName()));
 
             bool hasError = false;
             foreach (THeaderPair pair in deleteFromSrcList)
@@ -1476,7 +1473,7 @@ namespace PELDEBEX.ServerCluster.Sync
             log.DebugFormat("Start UpdateToSrc {0} items", updateToSrcList.Count);
 
             if (SyncProgress != null)
-                SyncProgress(this, total, 0, string.Format("Updating {0} {1} in {2}", updateToSrcList.Count, GetSrcName(), GetEntityNamePlural()));
+                SyncProgress(this, total, 0, string.Format("Updating {0} {1} in {2}", updateToSrcList.Count, GetEntityNamePlural(), GetSrcName()));
 
             bool hasError = false;
             foreach (THeaderPair pair in updateToSrcList)
@@ -1533,12 +1530,12 @@ namespace PELDEBEX.ServerCluster.Sync
             log.DebugFormat("Start AddToSrc {0} items", addToSrcList.Count);
 
             if (SyncProgress != null)
-                SyncProgress(this, total, 0, string.Format("Adding {0} {1} to {2}", addToSrcList.Count, GetSrcName(), GetEntityNamePlural()));
+                SyncProgress(this, total, 0, string.Format("Adding {0} {1} to {2}", addToSrcList.Count, GetEntityNamePlural(), GetSrcName()));
 
             bool hasError = false;
             foreach (THeaderDest item in addToSrcList)
             {
-                // Here a stop returns false, unlike CommitDestListAdd, so a stop during an add to
+                // Here a stop returns false, as in CommitDestListAdd, so a stop during an add to
                 // Src is reported as a failure.
                 if (IfStop)
                     return false;

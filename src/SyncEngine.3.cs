@@ -1120,8 +1120,7 @@ namespace PELDEBEX.ServerCluster.Sync
         }
 
         /// <summary>
-        /// Adds source-only items to the destination. A stop here leaves the loop with break
-        /// instead of returning false, so the result reflects only item errors.
+        /// Adds source-only items to the destination. A stop here returns false.
         /// </summary>
         public virtual bool CommitDestListAdd(IList<THeaderSrc> addToDestList, int total, ref int current)
         {
@@ -1136,7 +1135,7 @@ namespace PELDEBEX.ServerCluster.Sync
             foreach (THeaderSrc headerSrc in addToDestList)
             {
                 if (IfStop)
-                    break;
+                    return false;
                 if(DateTime.UtcNow.Subtract(LastPause).TotalMilliseconds >= GetPauseAfterMilliseconds()) 
 				{
 					Thread.Sleep(GetPauseMilliseconds());
