@@ -1062,19 +1062,19 @@ namespace PELDEBEX.ServerCluster.Sync
                 //
 
                 int priority = pair.CompareSrcToDest();
-                // CompareSrcToDest returning 1 means Dest wins, so the pair is collected to be
-                // dropped from the Src update list; -1 means Src wins and the pair is dropped from
-                // the Dest update list. Any other value leaves the pair in both lists, so both
-                // sides are updated.
+                // CompareSrcToDest returning 1 means Src is newer and wins, so the pair is
+                // collected to be dropped from the Src update list; -1 means Dest wins and the pair
+                // is dropped from the Dest update list. Any other value leaves the pair in both
+                // lists, so both sides are updated.
                 if (priority == 1)
                 {
                     updateToSrcListConflict.Add(pair);
-                    log.DebugFormat("Conflict in update found\r\nDest wins the conflict.\r\n{0}", GetHeaderDestLog(pair.HeaderDest));
+                    log.DebugFormat("Conflict in update found\r\nSrc wins the conflict.\r\n{0}", GetHeaderDestLog(pair.HeaderDest));
                 }
                 else if (priority == -1)
                 {
                     updateToDestListConflict.Add(pair);
-                    log.DebugFormat("Conflict in update found\r\nSrc wins the conflict.\r\n{0}", GetHeaderSrcLog(pair.HeaderSrc));
+                    log.DebugFormat("Conflict in update found\r\nDest wins the conflict.\r\n{0}", GetHeaderSrcLog(pair.HeaderSrc));
                 }
             }
         }
