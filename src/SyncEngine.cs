@@ -349,13 +349,13 @@ namespace PELDEBEX.ServerCluster.Sync
         {
             // Long ids are cut to their last 16 characters behind an ellipsis. For example, a
             // 20-character id drops its first 4 characters. A null id becomes an empty string.
-            string idGuess = id?.ToString() ?? "";
-            if (!string.IsNullOrEmpty(idGuess) && idGuess.Length > 16)
+            string idLog = id?.ToString() ?? "";
+            if (!string.IsNullOrEmpty(idLog) && idLog.Length > 16)
             {
-                idGuess = "..." + idGuess.Substring(idGuess.Length - 16);
+                idLog = "..." + idLog.Substring(idLog.Length - 16);
             }
 
-            return idGuess;
+            return idLog;
         }
 
         /// <summary>
@@ -478,27 +478,25 @@ namespace PELDEBEX.ServerCluster.Sync
         {
             _logger.LogDebug(0, "SyncBidirectional start.");
             SyncTable<THeaderSrc, THeaderDest, THeaderPair, TIdSrc, TIdDest, TKey> data = GetDataTable();
-            // The variable names here are swapped relative to their contents. addToSrcList holds
-            // source headers bound for Dest, and addToDestList holds Dest headers bound for Src.
-            ISet<THeaderSrc> addToSrcList;
+            ISet<THeaderSrc> addToDestList;
             ISet<THeaderPair> updateToDestList;
             ISet<THeaderPair> deleteFromDestList;
-            FindChangeListFromSrcToDest(data, out addToSrcList, out updateToDestList, out deleteFromDestList);
+            FindChangeListFromSrcToDest(data, out addToDestList, out updateToDestList, out deleteFromDestList);
 
-            ISet<THeaderDest> addToDestList;
+            ISet<THeaderDest> addToSrcList;
             ISet<THeaderPair> updateToSrcList;
             ISet<THeaderPair> deleteFromSrcList;
-            FindChangeListFromDestToSrc(data, out addToDestList, out updateToSrcList, out deleteFromSrcList);
+            FindChangeListFromDestToSrc(data, out addToSrcList, out updateToSrcList, out deleteFromSrcList);
 
-            AdjustChangeList(addToSrcList, updateToDestList, deleteFromDestList, addToDestList, updateToSrcList,
+            AdjustChangeList(addToDestList, updateToDestList, deleteFromDestList, addToSrcList, updateToSrcList,
                 deleteFromSrcList);
-            ExcludeChangeList(addToSrcList, updateToDestList, deleteFromDestList, addToDestList, updateToSrcList,
+            ExcludeChangeList(addToDestList, updateToDestList, deleteFromDestList, addToSrcList, updateToSrcList,
                 deleteFromSrcList);
 
             // Dest is written before Src. A failure on a single record is reported and skipped, so
             // the Src commit still runs.
-            CommitChangeListFromSrcToDest(addToSrcList, updateToDestList, deleteFromDestList);
-            CommitChangeListFromDestToSrc(addToDestList, updateToSrcList, deleteFromSrcList);
+            CommitChangeListFromSrcToDest(addToDestList, updateToDestList, deleteFromDestList);
+            CommitChangeListFromDestToSrc(addToSrcList, updateToSrcList, deleteFromSrcList);
 
             _logger.LogDebug(0, "SyncBidirectional end.");
         }
@@ -866,10 +864,9 @@ namespace PELDEBEX.ServerCluster.Sync
             HashSet<THeaderPair> excludeUpdateToDestList = new HashSet<THeaderPair>();
             HashSet<THeaderPair> excludeDeleteFromSrcList = new HashSet<THeaderPair>();
             HashSet<THeaderPair> excludeDeleteFromDestList = new HashSet<THeaderPair>();
-            // Parameters are passed by position, not by their names. A matched update whose source
-            // compares newer goes into the set later removed from updateToSrcList. Any other pair
-            // goes into the set later removed from updateToDestList. So each matched update
-            // survives in one direction only.
+            // A matched update whose source compares newer goes into the set later removed from
+            // updateToSrcList. Any other pair goes into the set later removed from
+            // updateToDestList. So each matched update survives in one direction only.
             ExcludeChangeListDest(updateToDestList, excludeUpdateToSrcList, excludeUpdateToDestList);
             // For each pair in deleteFromSrcList, one of two things happens. If Dest is deleted,
             // its source header is kept out of addToDestList. If not, the pair is dropped from
@@ -937,15 +934,15 @@ namespace PELDEBEX.ServerCluster.Sync
         }
 
         /// <summary>
-        /// The names of the output parameters do not match how AdjustChangeList uses them. Follow
-        /// the call site, not the names.
+        /// Each pair goes into the set of updates to Src to drop when Src is newer, and into the
+        /// set of updates to Dest to drop otherwise.
         /// </summary>
         private void ExcludeChangeListDest(
-            IEnumerable<THeaderPair> matchedUpdateList,
-            HashSet<THeaderPair> outputUpdateToDestList,
-            HashSet<THeaderPair> outputUpdateToSrcList)
+            IEnumerable<THeaderPair> updateToDestList,
+            HashSet<THeaderPair> excludeUpdateToSrcList,
+            HashSet<THeaderPair> excludeUpdateToDestList)
         {
-            foreach (THeaderPair pair in matchedUpdateList)
+            foreach (THeaderPair pair in updateToDestList)
             {
                 if (IfStop)
                 {
@@ -964,13 +961,13 @@ namespace PELDEBEX.ServerCluster.Sync
                 if (pair.CompareSrcToDest() > 0)
                 {
                     //The copy in src is more updated, so we need to update dest.
-                    outputUpdateToDestList.Add(pair);
+                    excludeUpdateToSrcList.Add(pair);
                     _logger.LogDebug(0, "Update dest. {item}",
                         GetHeaderDestLog(pair.HeaderDest));
                 }
                 else
                 {
-                    outputUpdateToSrcList.Add(pair);
+                    excludeUpdateToDestList.Add(pair);
                     _logger.LogDebug(0, "Update src. {item}.",
                         GetHeaderSrcLog(pair.HeaderSrc));
                 }
@@ -982,11 +979,11 @@ namespace PELDEBEX.ServerCluster.Sync
         /// removes whatever was gathered.
         /// </summary>
         private void ExcludeChangeListDestForDelete(
-            IEnumerable<THeaderPair> matchedDeleteList,
-            HashSet<THeaderDest> outputDeleteToDestList,
-            HashSet<THeaderPair> outputUpdateToSrcList)
+            IEnumerable<THeaderPair> deleteFromDestList,
+            HashSet<THeaderDest> excludeAddToSrcList,
+            HashSet<THeaderPair> excludeDeleteFromDestList)
         {
-            foreach (THeaderPair pair in matchedDeleteList)
+            foreach (THeaderPair pair in deleteFromDestList)
             {
                 if (IfStop)
                 {
@@ -1004,14 +1001,14 @@ namespace PELDEBEX.ServerCluster.Sync
                     !pair.IsDestUpdated())
                 {
                     //Remove record from dest if it has not been updated.
-                    outputDeleteToDestList.Add(pair.HeaderDest);
+                    excludeAddToSrcList.Add(pair.HeaderDest);
                     _logger.LogDebug(0, "Delete dest. {item}.",
                         GetHeaderDestLog(pair.HeaderDest));
                 }
                 else
                 {
                     //Restore record to src.
-                    outputUpdateToSrcList.Add(pair);
+                    excludeDeleteFromDestList.Add(pair);
                     _logger.LogDebug(0, "Restore src from dest. {item}.",
                         GetHeaderDestLog(pair.HeaderDest));
                 }
@@ -1023,11 +1020,11 @@ namespace PELDEBEX.ServerCluster.Sync
         /// output set.
         /// </summary>
         private void ExcludeChangeListSrc(
-            IEnumerable<THeaderPair> matchedDeleteList,
-            HashSet<THeaderSrc> outputDeleteToSrcList,
-            HashSet<THeaderPair> outputUpdateToDestList)
+            IEnumerable<THeaderPair> deleteFromSrcList,
+            HashSet<THeaderSrc> excludeAddToDestList,
+            HashSet<THeaderPair> excludeDeleteFromSrcList)
         {
-            foreach (THeaderPair pair in matchedDeleteList)
+            foreach (THeaderPair pair in deleteFromSrcList)
             {
                 if (IfStop)
                 {
@@ -1043,14 +1040,14 @@ namespace PELDEBEX.ServerCluster.Sync
                 if (pair.IsDestDeleted())
                 {
                     //Remove record from src, if it is deleted in dest.
-                    outputDeleteToSrcList.Add(pair.HeaderSrc);
+                    excludeAddToDestList.Add(pair.HeaderSrc);
                     _logger.LogDebug(0, "Delete src. {item}.",
                         GetHeaderSrcLog(pair.HeaderSrc));
                 }
                 else
                 {
                     //Restore record to dest.
-                    outputUpdateToDestList.Add(pair);
+                    excludeDeleteFromSrcList.Add(pair);
                     _logger.LogDebug(0, "Update src. {item}.", GetHeaderSrcLog(pair.HeaderSrc));
                 }
             }
