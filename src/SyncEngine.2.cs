@@ -369,14 +369,14 @@ namespace PELDEBEX.ServerCluster.Sync
             {
                 // TimedLock guards the flag because StopSync is called from a thread other than
                 // the sync thread.
-                using (TimedLock syncLock = TimedLock.Lock(stopLock))
+                using (TimedLock.Lock(stopLock))
                 {
                     return ifStop;
                 }
             }
             set
             {
-                using (TimedLock syncLock = TimedLock.Lock(stopLock))
+                using (TimedLock.Lock(stopLock))
                 {
                     ifStop = value;
                 }
@@ -985,12 +985,12 @@ namespace PELDEBEX.ServerCluster.Sync
         {
             OnSyncProgress(10, 0, "Resolving conflicts");
 
-            List<THeaderSrc> deleteFromSrcResolvedList = new List<THeaderSrc>();
-            List<THeaderDest> deleteFromDestResolvedList = new List<THeaderDest>();
+            List<THeaderSrc> addToDestResolvedList = new List<THeaderSrc>();
+            List<THeaderDest> addToSrcResolvedList = new List<THeaderDest>();
             List<THeaderPair> updateToSrcResolvedList = new List<THeaderPair>();
             List<THeaderPair> updateToDestResolvedList = new List<THeaderPair>();
-            List<THeaderPair> deleteFromSrcResolvedList2 = new List<THeaderPair>();
-            List<THeaderPair> deleteFromDestResolvedList2 = new List<THeaderPair>();
+            List<THeaderPair> deleteFromSrcResolvedList = new List<THeaderPair>();
+            List<THeaderPair> deleteFromDestResolvedList = new List<THeaderPair>();
 
             //
             // Check for conflicting updates where both src and dest has been updated
@@ -1002,39 +1002,35 @@ namespace PELDEBEX.ServerCluster.Sync
             // Check for conflicting deletes where the src is deleted and dest is updated, or vice versa
             //
 
-            FindSrcDeleteConflicts(deleteFromSrcList, deleteFromSrcResolvedList, deleteFromSrcResolvedList2);
-            // The argument names look crossed but line up with the parameters. The first output
-            // gets the headers to remove from the add lists, and the second gets the pairs to
-            // remove from the delete lists.
-            FindDestDeleteConflicts(deleteFromDestList, deleteFromDestResolvedList, deleteFromDestResolvedList2);
+            FindSrcDeleteConflicts(deleteFromSrcList, addToDestResolvedList, deleteFromSrcResolvedList);
+            FindDestDeleteConflicts(deleteFromDestList, addToSrcResolvedList, deleteFromDestResolvedList);
 
             //
             // Remove the add/update/deletes that have been resolved
             //
 
-            foreach (THeaderDest item in deleteFromDestResolvedList) addToSrcList.Remove(item);
-            foreach (THeaderSrc item in deleteFromSrcResolvedList) addToDestList.Remove(item);
+            foreach (THeaderDest item in addToSrcResolvedList) addToSrcList.Remove(item);
+            foreach (THeaderSrc item in addToDestResolvedList) addToDestList.Remove(item);
             foreach (THeaderPair item in updateToSrcResolvedList) updateToSrcList.Remove(item);
             foreach (THeaderPair item in updateToDestResolvedList) updateToDestList.Remove(item);
-            foreach (THeaderPair item in deleteFromSrcResolvedList2) deleteFromSrcList.Remove(item);
-            foreach (THeaderPair item in deleteFromDestResolvedList2) deleteFromDestList.Remove(item);
+            foreach (THeaderPair item in deleteFromSrcResolvedList) deleteFromSrcList.Remove(item);
+            foreach (THeaderPair item in deleteFromDestResolvedList) deleteFromDestList.Remove(item);
 
-            // Despite its name, this flag is set when either side has changes. It only decides
-            // whether "No changes found" is reported.
-            bool ifNotifyDest = false;
+            // This flag only decides whether "No changes found" is reported.
+            bool ifChangeFound = false;
             if (addToDestList.Count > 0 || updateToDestList.Count > 0 || deleteFromDestList.Count > 0)
             {
                 OnSyncProgress(10, 0, string.Format("Found {0} to add, {1} to update, {2} to delete in {3}", 
                     addToDestList.Count, updateToDestList.Count, deleteFromDestList.Count, GetDestName()));
-                ifNotifyDest = true;
+                ifChangeFound = true;
             }            
             if (addToSrcList.Count > 0 || updateToSrcList.Count > 0 || deleteFromSrcList.Count > 0)
             {
                 OnSyncProgress(10, 0, string.Format("Found {0} to add, {1} to update, {2} to delete in {3}", 
                     addToSrcList.Count, updateToSrcList.Count, deleteFromSrcList.Count, GetSrcName()));
-                ifNotifyDest = true;
+                ifChangeFound = true;
             }
-            if (!ifNotifyDest)
+            if (!ifChangeFound)
                 OnSyncProgress(10, 0, "No changes found");
         }
 
