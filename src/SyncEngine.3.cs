@@ -469,8 +469,7 @@ namespace PELDEBEX.ServerCluster.Sync
             if (Thread.CurrentThread != m_threadSync)
                 IfStop = false;
             LastPause = DateTime.UtcNow;
-            bool ifEventHandler = (this._SyncStart != null);
-            if (ifEventHandler)
+            if (this._SyncStart != null)
                 this._SyncStart(this, String.Format("Started syncing {0}...", GetEntityNamePlural()));
             try
             {
@@ -495,12 +494,10 @@ namespace PELDEBEX.ServerCluster.Sync
             catch (Exception ex)
             {
                 m_logger.Error("Failed syncing '{0}'", ex);
-                ifEventHandler = (this._SyncException != null);
-                if (ifEventHandler)
+                if (this._SyncException != null)
                     this._SyncException(this, ex);
             }
-            ifEventHandler = (this._SyncDone != null);
-            if (ifEventHandler)
+            if (this._SyncDone != null)
                 this._SyncDone(this, String.Format("Done syncing {0}.", GetEntityNamePlural()));
         }
         /// <summary>
@@ -508,24 +505,24 @@ namespace PELDEBEX.ServerCluster.Sync
         /// </summary>
         public void SyncSrcToDest()
         {
-            m_logger.Debug(String.Format("SyncSrcToDest begin"));
+            m_logger.Debug("SyncSrcToDest begin");
             SyncTable<THeaderSrc, THeaderDest, THeaderPair, TIdSrc, TIdDest> syncTable = BuildSyncTable();
             List<THeaderSrc> addToDestList;
             List<THeaderPair> updateToDestList, deleteFromDestList;
             FindDestLists(syncTable, out addToDestList, out updateToDestList, out deleteFromDestList);
             CommitDestLists(addToDestList, updateToDestList, deleteFromDestList);
-            m_logger.Debug(String.Format("SyncSrcToDest end"));
+            m_logger.Debug("SyncSrcToDest end");
         }
 
         public void SyncDestToSrc()
         {
-            m_logger.Debug(String.Format("SyncDestToSrc begin"));
+            m_logger.Debug("SyncDestToSrc begin");
             SyncTable<THeaderSrc, THeaderDest, THeaderPair, TIdSrc, TIdDest> syncTable = BuildSyncTable();
             List<THeaderDest> addToSrcList;
             List<THeaderPair> updateToSrcList, deleteFromSrcList;
             FindSrcLists(syncTable, out addToSrcList, out updateToSrcList, out deleteFromSrcList);
             CommitSrcLists(addToSrcList, updateToSrcList, deleteFromSrcList);
-            m_logger.Debug(String.Format("SyncDestToSrc end"));
+            m_logger.Debug("SyncDestToSrc end");
         }
         /// <summary>
         /// Both change sets are found from the same table before either side is written. This keeps
@@ -534,7 +531,7 @@ namespace PELDEBEX.ServerCluster.Sync
         /// </summary>
         public void SyncTwoWay()
         {
-            m_logger.Debug(String.Format("SyncTwoWay begin"));
+            m_logger.Debug("SyncTwoWay begin");
             SyncTable<THeaderSrc, THeaderDest, THeaderPair, TIdSrc, TIdDest> syncTable = BuildSyncTable();
             List<THeaderSrc> addToDestList;
             List<THeaderPair> updateToDestList, deleteFromDestList;
@@ -548,7 +545,7 @@ namespace PELDEBEX.ServerCluster.Sync
                 addToSrcList, updateToSrcList, deleteFromSrcList);
             CommitDestLists(addToDestList, updateToDestList, deleteFromDestList);
             CommitSrcLists(addToSrcList, updateToSrcList, deleteFromSrcList);
-            m_logger.Debug(String.Format("SyncTwoWay end"));
+            m_logger.Debug("SyncTwoWay end");
         }
 
         //********************************************************
@@ -710,10 +707,10 @@ namespace PELDEBEX.ServerCluster.Sync
                     {
                         // Wrapped in a pair with a default source header. ResolveAddToSrcConflicts
                         // tests that null HeaderSrc to spot this case.
-                        THeaderPair header = new THeaderPair();
-                        header.HeaderSrc = default(THeaderSrc);
-                        header.HeaderDest = headerDest;
-                        deleteFromDestList.Add(header);
+                        THeaderPair pair = new THeaderPair();
+                        pair.HeaderSrc = default(THeaderSrc);
+                        pair.HeaderDest = headerDest;
+                        deleteFromDestList.Add(pair);
                         m_logger.DebugFormat("Added headerDest to deleteFromDestList: {0}", GetHeaderDestLog(headerDest));
                     }
                 }
@@ -825,10 +822,10 @@ namespace PELDEBEX.ServerCluster.Sync
                     {
                         // A default destination header marks a source-only item.
                         // ResolveAddToDestConflicts uses this to keep the add and drop the delete.
-                        THeaderPair header = new THeaderPair();
-                        header.HeaderSrc = headerSrc;
-                        header.HeaderDest = default(THeaderDest);
-                        deleteFromSrcList.Add(header);
+                        THeaderPair pair = new THeaderPair();
+                        pair.HeaderSrc = headerSrc;
+                        pair.HeaderDest = default(THeaderDest);
+                        deleteFromSrcList.Add(pair);
                         m_logger.DebugFormat("Added headerSrc to deleteFromSrcList: {0}", GetHeaderSrcLog(headerSrc));
                     }
                 }
@@ -868,10 +865,10 @@ namespace PELDEBEX.ServerCluster.Sync
 
             // List.Remove drops the first equal entry only and does nothing if the item is not
             // there, so removing an entry that is not in the list does no harm.
-            foreach (THeaderDest conflictHeaderADoObject in addToSrcListConflict)
-                addToSrcList.Remove(conflictHeaderADoObject);
-            foreach (THeaderSrc conflictHeaderADoObject in addToDestListConflict)
-                addToDestList.Remove(conflictHeaderADoObject);
+            foreach (THeaderDest conflictAddToSrcList in addToSrcListConflict)
+                addToSrcList.Remove(conflictAddToSrcList);
+            foreach (THeaderSrc conflictAddToDestList in addToDestListConflict)
+                addToDestList.Remove(conflictAddToDestList);
             foreach (THeaderPair conflictUpdateToSrcList in updateToSrcListConflict)
                 updateToSrcList.Remove(conflictUpdateToSrcList);
             foreach (THeaderPair conflictUpdateToDestList in updateToDestListConflict)
@@ -1002,7 +999,7 @@ namespace PELDEBEX.ServerCluster.Sync
             isSuccess = CommitDestListDelete(deleteFromDestList, total, ref current);
             if (!isSuccess)
                 isErrors = true;
-            m_logger.Debug(String.Format("Committed to Dest"));
+            m_logger.Debug("Committed to Dest");
             OnCommitDestListsCompleted();
             return !isErrors;
         }
@@ -1189,7 +1186,7 @@ namespace PELDEBEX.ServerCluster.Sync
             isSuccess = CommitSrcListDelete(deleteFromSrcList, total, ref current);
             if (!isSuccess)
                 isErrors = true;
-            m_logger.Debug(String.Format("Committed to Src"));
+            m_logger.Debug("Committed to Src");
             OnCommitSrcListsCompleted();
             return !isErrors;
         }
