@@ -4,7 +4,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
-using PELDEBEX.ServerCluster.Sync;
 
 namespace PELDEBEX.ServerCluster.Sync
 {
@@ -79,57 +78,57 @@ namespace PELDEBEX.ServerCluster.Sync
         }
 
 
-        private void GenerateDictionaries<THeader, TId>(ISet<THeader> srcHeaderList, out IDictionary<TKey, ISet<THeader>> srcKeys, out IDictionary<TKey, ISet<THeader>> srcAdditionalKeys, out IDictionary<THeader, IList<TKey>> srcHeaderKeys, bool isSrcHeader)
+        private void GenerateDictionaries<THeader, TId>(ISet<THeader> headerList, out IDictionary<TKey, ISet<THeader>> keys, out IDictionary<TKey, ISet<THeader>> additionalKeys, out IDictionary<THeader, IList<TKey>> headerKeys, bool isWalkedSide)
             where THeader : ISyncHeader<TId>
         {
-            // Only the side passed with isSrcHeader false gets key indexes, and the constructor
+            // Only the side passed with isWalkedSide false gets key indexes, and the constructor
             // passes false for the smaller set, so lookups go into the smaller side while the
             // larger one is just walked. The walked side's index dictionaries stay empty and are
             // never read.
-            srcKeys = isSrcHeader ? new Dictionary<TKey, ISet<THeader>>() : new Dictionary<TKey, ISet<THeader>>(srcHeaderList.Count);
+            keys = isWalkedSide ? new Dictionary<TKey, ISet<THeader>>() : new Dictionary<TKey, ISet<THeader>>(headerList.Count);
             // Sized for the additional keys only, since one key per header is taken to be unique.
             // For example, 1000 headers with averageNumKeys 3 reserve 1000 * (3 - 1) = 2000 slots.
             // averageNumKeys below 1 gives a negative capacity, which the Dictionary constructor
             // rejects.
-            srcAdditionalKeys = isSrcHeader ? new Dictionary<TKey, ISet<THeader>>() : new Dictionary<TKey, ISet<THeader>>(srcHeaderList.Count * (KEY_LIST_AVERAGE - 1));
-            srcHeaderKeys = new Dictionary<THeader, IList<TKey>>(srcHeaderList.Count);
+            additionalKeys = isWalkedSide ? new Dictionary<TKey, ISet<THeader>>() : new Dictionary<TKey, ISet<THeader>>(headerList.Count * (KEY_LIST_AVERAGE - 1));
+            headerKeys = new Dictionary<THeader, IList<TKey>>(headerList.Count);
 
-            foreach (THeader headerSrc in srcHeaderList)
+            foreach (THeader header in headerList)
             {
-                IList<TKey> srcUniqueKeys = headerSrc.GetUniqueKeys<TKey>();
-                IList<TKey> srcAdditionalHeaderKeys = headerSrc.GetAdditionalKeys<TKey>();
+                IList<TKey> uniqueKeys = header.GetUniqueKeys<TKey>();
+                IList<TKey> additionalHeaderKeys = header.GetAdditionalKeys<TKey>();
                 // Unique keys come before additional keys in this list, so the matching loops try
                 // every unique key before any additional key. Default keys are left out, since
                 // the matching loops look each key up.
-                srcHeaderKeys.Add(headerSrc, srcUniqueKeys.Concat(srcAdditionalHeaderKeys).Where(key => !key.IsDefault()).ToList());
+                headerKeys.Add(header, uniqueKeys.Concat(additionalHeaderKeys).Where(key => !key.IsDefault()).ToList());
 
-                if (!isSrcHeader)
+                if (!isWalkedSide)
                 {
-                    foreach (TKey key in srcUniqueKeys)
+                    foreach (TKey key in uniqueKeys)
                     {
                         // Default keys are never indexed, so empty key values cannot pair
                         // unrelated headers.
                         if (!key.IsDefault())
                         {
-                            if (!srcKeys.TryGetValue(key, out ISet<THeader> headerKeySource))
+                            if (!keys.TryGetValue(key, out ISet<THeader> headerKeySource))
                             {
                                 headerKeySource = new HashSet<THeader>();
-                                srcKeys.Add(key, headerKeySource);
+                                keys.Add(key, headerKeySource);
                             }
-                            headerKeySource.Add(headerSrc);
+                            headerKeySource.Add(header);
                         }
                     }
 
-                    foreach (TKey key in srcAdditionalHeaderKeys)
+                    foreach (TKey key in additionalHeaderKeys)
                     {
                         if (!key.IsDefault())
                         {
-                            if (!srcAdditionalKeys.TryGetValue(key, out ISet<THeader> headerKeySource))
+                            if (!additionalKeys.TryGetValue(key, out ISet<THeader> headerKeySource))
                             {
                                 headerKeySource = new HashSet<THeader>();
-                                srcAdditionalKeys.Add(key, headerKeySource);
+                                additionalKeys.Add(key, headerKeySource);
                             }
-                            headerKeySource.Add(headerSrc);
+                            headerKeySource.Add(header);
                         }
                     }
                 }
@@ -372,16 +371,16 @@ namespace PELDEBEX.ServerCluster.Sync
                             srcDeletedList.Add(new THeaderPair() { HeaderSrc = headerSrcTemp, HeaderDest = headerDest });
                             HeaderSrcDiffList.Remove(headerSrcTemp);
 
-                            if (!srcHeaderKeys.TryGetValue(headerSrcTemp, out IList<TKey> headerDestKeys))
+                            if (!srcHeaderKeys.TryGetValue(headerSrcTemp, out IList<TKey> headerSrcKeys))
                                 break;
 
-                            foreach (TKey headerKeyTemp in headerDestKeys)
+                            foreach (TKey headerKeyTemp in headerSrcKeys)
                             {
-                                if (srcKeys.TryGetValue(headerKeyTemp, out ISet<THeaderSrc> headerDestKeysSourceTemp))
-                                    headerDestKeysSourceTemp.Remove(headerSrcTemp);
+                                if (srcKeys.TryGetValue(headerKeyTemp, out ISet<THeaderSrc> headerSrcKeysSourceTemp))
+                                    headerSrcKeysSourceTemp.Remove(headerSrcTemp);
 
-                                if (srcAdditionalKeys.TryGetValue(headerKeyTemp, out headerDestKeysSourceTemp))
-                                    headerDestKeysSourceTemp.Remove(headerSrcTemp);
+                                if (srcAdditionalKeys.TryGetValue(headerKeyTemp, out headerSrcKeysSourceTemp))
+                                    headerSrcKeysSourceTemp.Remove(headerSrcTemp);
                             }
                             break;
                         }
