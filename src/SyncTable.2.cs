@@ -111,13 +111,13 @@ namespace PELDEBEX.ServerCluster.Sync
         ///     The synchronization main.
         /// </param>
         /// <param name="headerSrcList">
-        ///     The source sync table tasks
+        ///     The source headers.
         /// </param>
         /// <param name="headerDestList">
-        ///     The destination sync table tasks.
+        ///     The destination headers.
         /// </param>
         /// <param name="averageNumKeys">
-        ///     The average number of keys to expect from each one source/destination sync table tasks.
+        ///     The average number of keys to expect from each source or destination header.
         /// </param>
         public SyncTable(
             ISyncEngine syncMain, 
@@ -130,20 +130,20 @@ namespace PELDEBEX.ServerCluster.Sync
             // Only the first header with a given Id is kept here. Later headers with the same Id
             // still enter the key tables, because GetTable below receives the full list.
             this.m_headerSrcDiffList = new Dictionary<TIdSrc, THeaderSrc>();
-            foreach (var syncTaskSrc in headerSrcList)
+            foreach (var headerSrc in headerSrcList)
             {
-                if (!this.m_headerSrcDiffList.ContainsKey(syncTaskSrc.Id))
+                if (!this.m_headerSrcDiffList.ContainsKey(headerSrc.Id))
                 {
-                    this.m_headerSrcDiffList.Add(syncTaskSrc.Id, syncTaskSrc);
+                    this.m_headerSrcDiffList.Add(headerSrc.Id, headerSrc);
                 }
             }
 
             this.m_headerDestDiffList = new Dictionary<TIdDest, THeaderDest>();
-            foreach (var syncTaskDest in headerDestList)
+            foreach (var headerDest in headerDestList)
             {
-                if (!this.m_headerDestDiffList.ContainsKey(syncTaskDest.Id))
+                if (!this.m_headerDestDiffList.ContainsKey(headerDest.Id))
                 {
-                    this.m_headerDestDiffList.Add(syncTaskDest.Id, syncTaskDest);
+                    this.m_headerDestDiffList.Add(headerDest.Id, headerDest);
                 }
             }
 
@@ -279,19 +279,19 @@ namespace PELDEBEX.ServerCluster.Sync
                 THeaderDest headerDest = default(THeaderDest);
                 foreach (var headerSrcKey in srcKeysList)
                 {
-                    IList<THeaderDest> syncTaskDestCandidates;
-                    if (!this.m_tableDestKeyToHeaders.TryGetValue(headerSrcKey, out syncTaskDestCandidates))
+                    IList<THeaderDest> headerDestCandidates;
+                    if (!this.m_tableDestKeyToHeaders.TryGetValue(headerSrcKey, out headerDestCandidates))
                     {
                         continue;
                     }
 
-                    foreach (var syncTaskDestCandidate in syncTaskDestCandidates)
+                    foreach (var headerDestCandidate in headerDestCandidates)
                     {
                         // Only the first destination candidate not marked deleted is paired. Each
                         // source gets at most one update pair.
-                        if (!syncTaskDestCandidate.IsDeleted)
+                        if (!headerDestCandidate.IsDeleted)
                         {
-                            headerDest = syncTaskDestCandidate;
+                            headerDest = headerDestCandidate;
                             this.MatchedUpdateList.Add(
                                 new THeaderPair
                                     {
@@ -380,19 +380,19 @@ namespace PELDEBEX.ServerCluster.Sync
                 THeaderSrc headerSrc = default(THeaderSrc);
                 foreach (var headerDestKey in destKeysList)
                 {
-                    IList<THeaderSrc> syncTaskSrcCandidates;
-                    if (!this.m_tableSrcKeyToHeaders.TryGetValue(headerDestKey, out syncTaskSrcCandidates))
+                    IList<THeaderSrc> headerSrcCandidates;
+                    if (!this.m_tableSrcKeyToHeaders.TryGetValue(headerDestKey, out headerSrcCandidates))
                     {
                         continue;
                     }
 
-                    foreach (var syncTaskSrcCandidate in syncTaskSrcCandidates)
+                    foreach (var headerSrcCandidate in headerSrcCandidates)
                     {
                         // Only the first source candidate not marked deleted is paired, giving at
                         // most one pair per destination.
-                        if (!syncTaskSrcCandidate.IsDeleted)
+                        if (!headerSrcCandidate.IsDeleted)
                         {
-                            headerSrc = syncTaskSrcCandidate;
+                            headerSrc = headerSrcCandidate;
                             this.MatchedUpdateList.Add(
                                 new THeaderPair {
                                         HeaderSrc = headerSrc, 
