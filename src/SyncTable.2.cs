@@ -206,19 +206,14 @@ namespace PELDEBEX.ServerCluster.Sync
             headerToKeys = new Dictionary<THeader, IList<string>>(headers.Count);
             foreach (var syncHeader in headers)
             {
-                var uniqueKeys = syncHeader.GetUniqueKeys();
+                // Null or empty keys are left out of both tables, so such keys never pair two
+                // headers and the matching passes never look them up.
+                var uniqueKeys = syncHeader.GetUniqueKeys().Where(key => !string.IsNullOrEmpty(key)).ToList();
                 // Each header must appear only once in the list. Dictionary.Add throws
-                // ArgumentException if an equal header is added a second time. Null or empty keys
-                // are left out, since the matching passes look each key up.
-                headerToKeys.Add(syncHeader, uniqueKeys.Where(key => !string.IsNullOrEmpty(key)).ToList());
+                // ArgumentException if an equal header is added a second time.
+                headerToKeys.Add(syncHeader, uniqueKeys);
                 foreach (var headerKey in uniqueKeys)
                 {
-                    // Null or empty keys are skipped, so such keys never pair two headers.
-                    if (string.IsNullOrEmpty(headerKey))
-                    {
-                        continue;
-                    }
-
                     IList<THeader> lookup;
                     if (keyToHeaders.TryGetValue(headerKey, out lookup))
                     {
